@@ -22,7 +22,7 @@ namespace CodeComply;
 /// CodeComply for Revit.
 ///
 /// The add-in is a thin shell around the checking engine:
-///   * a ribbon tab "CodeComply" with Check / Panel / Export buttons,
+///   * a ribbon tab "CodeComply" with Check / Panel / Export / Web App buttons,
 ///   * a docked panel (WebView2) that loads the engine's web app,
 ///   * snapshot export, POSTed to the engine's /api/models.
 ///
@@ -58,6 +58,12 @@ public sealed class App : IExternalApplication
         {
             ToolTip = "Write the model.json snapshot to Documents\\CodeComply without running "
                     + "a check (for support / manual upload).",
+        });
+        panel.AddItem(new PushButtonData("CodeComplyWebApp", "Open\nWeb App", asmPath,
+                "CodeComply.OpenWebAppCommand")
+        {
+            ToolTip = "Open the CodeComply web app of the engine in the browser (for uploading a "
+                    + "snapshot by hand).",
         });
 
         // ----- dockable panel (hosts the web app) -----

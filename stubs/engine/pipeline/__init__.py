@@ -1,0 +1,1 @@
+"""Stand-in for the checking engine's package (see server.py)."""
