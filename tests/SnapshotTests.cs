@@ -85,7 +85,8 @@ public class SnapshotTests : RevitSession
         // Only the partition (the last wall) sets Structural on the instance, over its type's No.
         Assert.Equal(new[] { false, false, false, false, true }, Elements(snapshot, "Walls")
             .Select(w => w.GetProperty("params").GetProperty("Structural").GetBoolean()));
-        // 10 levels, rooms, walls, doors, windows and floors of the sample, its types left out, and the column.
+        // The sample's 2 rooms, 5 walls, door, window and floor (not its types) and the column, not the element
+        // without a category.
         Assert.Equal(11, snapshot.GetProperty("elements").GetArrayLength());
     }
 }
