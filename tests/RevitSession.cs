@@ -3,7 +3,6 @@ using System.IO;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using CodeComply;
 using Xunit;
 
 // The tests share the add-in's static state and the process's environment.
