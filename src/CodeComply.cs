@@ -178,6 +178,8 @@ public static class CheckRunner
                 if (plan == "ready") break;
                 if (plan == "error")
                     throw new InvalidOperationException("engine failed to build the floor plan");
+                if (i == 89)
+                    throw new TimeoutException("engine did not finish the floor plan within ~3 min");
                 await Task.Delay(2000);
             }
 
@@ -317,7 +319,7 @@ public static class EngineLauncher
                 _engine = Process.Start(new ProcessStartInfo
                 {
                     FileName         = py,
-                    Arguments        = "-m uvicorn pipeline.server:app --port 8123",
+                    Arguments        = $"-m uvicorn pipeline.server:app --port {new Uri(url).Port}",
                     WorkingDirectory = EngineDir,
                     UseShellExecute  = false,
                     CreateNoWindow   = true,
