@@ -80,7 +80,7 @@ public sealed class App : IExternalApplication
             // Family documents are skipped; only project models are checked on save.
             // AutoCheckOnSave hits the file system on every save.
             if (ServerConfig.AutoCheckOnSave
-                && e.Document is { IsFamilyDocument: false } doc)
+                && e.Document is { IsFamilyDocument: false })
             {
                 // Runs synchronously up to the export, so a save with auto-check enabled waits for
                 // the snapshot to be built.
