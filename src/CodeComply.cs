@@ -437,7 +437,7 @@ public sealed class CheckPaneView : UserControl
             // default wait. The counter is never reset, so later failures are not retried.
             if (e.IsSuccess || _retries >= 12) return;
             _retries++;
-            await System.Threading.Tasks.Task.Delay(2500);
+            await Task.Delay(2500);
             // The await may resume off the UI thread, so the reload is marshalled back through the
             // dispatcher.
             Dispatcher.Invoke(() => _web.Reload());
